@@ -34,25 +34,23 @@ namespace Google.Play.Games.DriverUtils
                 return false;
             }
 
-            _log.Info($"Copying {driver.SysFilePath} to {driver.InstalledSysFilePath}");
-            try
-            {
-                // The copy runs before the quote check below, so a rejected name or path still
-                // leaves the new file in the drivers folder.
-                File.Copy(driver.SysFilePath, driver.InstalledSysFilePath, true);
-            }
-            catch (Exception e)
-            {
-                _log.Error($"Driver file copy failed: {e}");
-                return false;
-            }
-
             // Each value is wrapped in double quotes on the sc command line. An embedded quote
             // would end the argument early and change the meaning of the command.
             if (ContainsQuote(driver.ServiceName) || ContainsQuote(driver.InstalledSysFilePath) ||
                 ContainsQuote(driver.DisplayName))
             {
                 _log.Warn("Driver service arguments contain invalid characters");
+                return false;
+            }
+
+            _log.Info($"Copying {driver.SysFilePath} to {driver.InstalledSysFilePath}");
+            try
+            {
+                File.Copy(driver.SysFilePath, driver.InstalledSysFilePath, true);
+            }
+            catch (Exception e)
+            {
+                _log.Error($"Driver file copy failed: {e}");
                 return false;
             }
 
@@ -75,11 +73,12 @@ namespace Google.Play.Games.DriverUtils
                     // carries on as though the service had been created.
                     if (p.Start())
                     {
-                        // Waiting before reading means a child that fills the stdout or stderr
-                        // pipe buffer can block, and then neither process moves forward.
-                        p.WaitForExit();
+                        // Standard error is read on its own task, so that neither pipe can fill and
+                        // block sc while the other is read. Both are read before waiting.
+                        var stderr = p.StandardError.ReadToEndAsync();
                         _log.Info($"{p.StandardOutput.ReadToEnd()}");
-                        _log.Info($"{p.StandardError.ReadToEnd()}");
+                        _log.Info($"{stderr.Result}");
+                        p.WaitForExit();
 
                         if (p.ExitCode != 0)
                         {
@@ -206,6 +205,11 @@ namespace Google.Play.Games.DriverUtils
         public ServiceControllerStatus? Status(Driver driver)
         {
             return Status(driver.ServiceName);
+        }
+
+        public bool IsInstalled(Driver driver)
+        {
+            return Status(driver).HasValue;
         }
 
         public ServiceControllerStatus? Start(Driver driver)
