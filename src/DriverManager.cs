@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
@@ -12,6 +13,9 @@ namespace Google.Play.Games.DriverUtils
     public partial class DriverManager : IDriverManager
     {
         private static readonly Logger _log = Logger.ForEnclosingType();
+
+        // Win32 ERROR_SERVICE_DOES_NOT_EXIST, held by ServiceController's exception for an unknown service.
+        private const int ErrorServiceDoesNotExist = 1060;
 
         public bool Install(Driver driver)
         {
@@ -129,8 +133,7 @@ namespace Google.Play.Games.DriverUtils
 
         public bool Uninstall(Driver driver)
         {
-            // A null status means the service could not be opened, so it is treated as not
-            // installed and the call succeeds with nothing to do.
+            // A null status means the service does not exist, so the call succeeds with nothing to do.
             var status = Status(driver);
             if (!status.HasValue)
             {
@@ -184,8 +187,8 @@ namespace Google.Play.Games.DriverUtils
         }
 
         /// <summary>
-        /// Every exception from ServiceController, not only "service not found", turns into null. A
-        /// lookup that is denied therefore looks the same as "not installed".
+        /// Only "service not found" turns into null. Any other failure, such as a denied lookup, is
+        /// thrown to the caller.
         /// </summary>
         public ServiceControllerStatus? Status(string serviceName)
         {
@@ -196,7 +199,8 @@ namespace Google.Play.Games.DriverUtils
                     return sc.Status;
                 }
             }
-            catch
+            catch (InvalidOperationException e) when (
+                (e.InnerException as Win32Exception)?.NativeErrorCode == ErrorServiceDoesNotExist)
             {
                 return null;
             }
@@ -219,9 +223,9 @@ namespace Google.Play.Games.DriverUtils
                 using (var sc = new ServiceController(driver.ServiceName))
                 {
                     sc.Start();
-                    // Status is read immediately after Start, so it may be StartPending rather
-                    // than Running. Callers comparing with Running may report a failure even when
-                    // the start succeeds.
+                    // A start may still be pending right after Start. Wait for Running, up to the
+                    // 30 seconds that the service manager allows a start; a timeout returns null.
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     return sc.Status;
                 }
             }

@@ -138,6 +138,10 @@ namespace Google.Play.Games.DriverUtils.Tests
             Assert.False(File.Exists(Path.Combine("drivers", "GoogleHaxm.sys")));
             Assert.Equal("none", RegistryUtils.GetRegistryValue(Driver.GhaxmRegistryPath,
                 Driver.GhaxmRegistryVersionKey, "none", RegistryHive.LocalMachine, RegistryView.Registry64, false));
+
+            // A service that exists but cannot be opened (access denied) is not "not installed".
+            Directory.CreateDirectory(Path.Combine("services", Driver.GhaxmServiceName));
+            Assert.Throws<InvalidOperationException>(() => _manager.Uninstall(_driver));
         }
 
         [Fact]
