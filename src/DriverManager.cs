@@ -316,7 +316,7 @@ namespace Google.Play.Games.DriverUtils
         public void SetInstallSource(Driver driver, IDriverManager.InstallSource source)
         {
             // Write-once: the first non-zero source is kept until Uninstall deletes the key.
-            if ((int)GetInstallSource(driver) != (int)IDriverManager.InstallSource.Unspecified)
+            if (GetInstallSource(driver) != IDriverManager.InstallSource.Unspecified)
             {
                 _log.Warn($"Skipping registry install source because already set");
                 return;
