@@ -80,8 +80,8 @@ namespace Google.Play.Games.DriverUtils
                         // Standard error is read on its own task, so that neither pipe can fill and
                         // block sc while the other is read. Both are read before waiting.
                         var stderr = p.StandardError.ReadToEndAsync();
-                        _log.Info($"{p.StandardOutput.ReadToEnd()}");
-                        _log.Info($"{stderr.Result}");
+                        _log.Info(p.StandardOutput.ReadToEnd());
+                        _log.Info(stderr.Result);
                         p.WaitForExit();
 
                         if (p.ExitCode != 0)
@@ -93,7 +93,7 @@ namespace Google.Play.Games.DriverUtils
                 }
                 catch (Exception e)
                 {
-                    _log.Error($"Exception while calling sc create: {e:full}");
+                    _log.Error($"Exception while calling sc create: {e}");
                     return false;
                 }
             }
@@ -318,7 +318,7 @@ namespace Google.Play.Games.DriverUtils
             // Write-once: the first non-zero source is kept until Uninstall deletes the key.
             if (GetInstallSource(driver) != IDriverManager.InstallSource.Unspecified)
             {
-                _log.Warn($"Skipping registry install source because already set");
+                _log.Warn("Skipping registry install source because already set");
                 return;
             }
 
@@ -330,7 +330,7 @@ namespace Google.Play.Games.DriverUtils
                     RegistryHive.LocalMachine,
                     RegistryView.Registry64))
             {
-                _log.Warn($"Failed to set install source");
+                _log.Warn("Failed to set install source");
             }
         }
     }
